@@ -8,7 +8,8 @@ namespace CopyResources.Tests
     {
         readonly string tmp = Directory.CreateTempSubdirectory().FullName;
         string Install => Path.Combine(tmp, "install");
-        string Resources => Path.Combine(tmp, "data", "Resources");
+        string Data => Path.Combine(tmp, "data");
+        string Resources => Path.Combine(Data, "Resources");
         string Activity => Path.Combine(Resources, "Activity");
 
         public void Dispose() => Directory.Delete(tmp, true);
@@ -28,13 +29,13 @@ namespace CopyResources.Tests
             string bin = Path.Combine(Install, "Main_4.26");
             Directory.CreateDirectory(bin);
             // LocalApplicationData is only used when the folder exists.
-            Directory.CreateDirectory(Path.Combine(tmp, "data"));
+            Directory.CreateDirectory(Data);
             foreach (string file in new[] { "CopyResources.dll", "CopyResources.runtimeconfig.json", "CopyResources.deps.json", "System.Management.dll", "System.CodeDom.dll" })
             {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(bin, file));
             }
             var start = new ProcessStartInfo("dotnet", Path.Combine(bin, "CopyResources.dll")) { WorkingDirectory = tmp };
-            start.Environment["XDG_DATA_HOME"] = Path.Combine(tmp, "data");
+            start.Environment["XDG_DATA_HOME"] = Data;
             using Process process = Process.Start(start)!;
             process.WaitForExit();
             return process.ExitCode;
@@ -85,7 +86,7 @@ namespace CopyResources.Tests
             Package("old");
 
             Assert.Equal(0, Run());
-            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(tmp, "data")));
+            Assert.Empty(Directory.GetFileSystemEntries(Data));
         }
     }
 }
