@@ -161,13 +161,13 @@ namespace CopyResources
                         return appData;
                     }
                 }
-                // use local user path local
-                return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                // use the current user's EasiNote5 roaming folder
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Velsatec\EasiNote5");
             }
             catch (Exception)
             {
                 // If any error occurs, the same fallback is used as when no user folder is found.
-                return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Velsatec\EasiNote5");
             }
         }
 

@@ -9,7 +9,7 @@ namespace CopyResources.Tests
         readonly string tmp = Directory.CreateTempSubdirectory().FullName;
         string Install => Path.Combine(tmp, "install");
         string Data => Path.Combine(tmp, "data");
-        string Resources => Path.Combine(Data, "Resources");
+        string Resources => Path.Combine(Data, @"Velsatec\EasiNote5", "Resources");
         string Activity => Path.Combine(Resources, "Activity");
 
         public void Dispose() => Directory.Delete(tmp, true);
@@ -28,14 +28,14 @@ namespace CopyResources.Tests
         {
             string bin = Path.Combine(Install, "Main_4.26");
             Directory.CreateDirectory(bin);
-            // LocalApplicationData is only used when the folder exists.
+            // ApplicationData is only used when the folder exists.
             Directory.CreateDirectory(Data);
             foreach (string file in new[] { "CopyResources.dll", "CopyResources.runtimeconfig.json", "CopyResources.deps.json", "System.Management.dll", "System.CodeDom.dll" })
             {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(bin, file));
             }
             var start = new ProcessStartInfo("dotnet", Path.Combine(bin, "CopyResources.dll")) { WorkingDirectory = tmp };
-            start.Environment["XDG_DATA_HOME"] = Data;
+            start.Environment["XDG_CONFIG_HOME"] = Data;
             using Process process = Process.Start(start)!;
             process.WaitForExit();
             return process.ExitCode;
