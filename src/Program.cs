@@ -178,13 +178,14 @@ namespace CopyResources
             {
                 ObjectQuery query1 = new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem");
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query1);
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query1);
 
-
-                foreach (ManagementBaseObject envVar in searcher.Get().OfType<ManagementBaseObject>())
+                using ManagementObjectCollection results = searcher.Get();
+                foreach (ManagementBaseObject envVar in results.OfType<ManagementBaseObject>())
                 {
                     // XXX\UserName
                     var value = envVar["UserName"] as string;
+                    envVar.Dispose();
                     if (!string.IsNullOrEmpty(value))
                     {
                         users.Add(value.Split('\\').Last());
