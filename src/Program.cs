@@ -176,16 +176,16 @@ namespace CopyResources
             List<string> users = new List<string>();
             try
             {
-                ObjectQuery query1 = new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem");
+                ObjectQuery query = new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem");
 
-                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query1);
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
 
                 using ManagementObjectCollection results = searcher.Get();
-                foreach (ManagementBaseObject envVar in results.OfType<ManagementBaseObject>())
+                foreach (ManagementBaseObject computerSystem in results.OfType<ManagementBaseObject>())
                 {
                     // XXX\UserName
-                    var value = envVar["UserName"] as string;
-                    envVar.Dispose();
+                    var value = computerSystem["UserName"] as string;
+                    computerSystem.Dispose();
                     if (!string.IsNullOrEmpty(value))
                     {
                         users.Add(value.Split('\\').Last());
