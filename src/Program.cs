@@ -181,7 +181,7 @@ namespace CopyResources
                 using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
 
                 using ManagementObjectCollection results = searcher.Get();
-                foreach (ManagementBaseObject computerSystem in results.OfType<ManagementBaseObject>())
+                foreach (ManagementBaseObject computerSystem in results)
                 {
                     // XXX\UserName
                     var value = computerSystem["UserName"] as string;
