@@ -79,15 +79,15 @@ namespace CopyResources
             // 取得文件夹名称
             string dirName = new DirectoryInfo(currentWorkDirectory).Name;
             // 查询最后一个'_'字符位置，再分割版本号与根名称
-            int indexOf = dirName.LastIndexOf('_');
+            int underscoreIndex = dirName.LastIndexOf('_');
             // A folder without '_' has no version, so no old installation can be matched.
-            if (indexOf < 0)
+            if (underscoreIndex < 0)
             {
                 return string.Empty;
             }
             // For "Main_4.26", version is "4.26" and root is "Main".
-            string version = dirName.Remove(0, indexOf + 1);
-            string root = dirName.Remove(indexOf, dirName.Length - indexOf);
+            string version = dirName.Remove(0, underscoreIndex + 1);
+            string root = dirName.Remove(underscoreIndex, dirName.Length - underscoreIndex);
 
             if (Version.TryParse(version, out Version? compareVersion) && compareVersion is not null)
             {
@@ -99,12 +99,12 @@ namespace CopyResources
                 foreach (var dirInfo in new DirectoryInfo(rootDirectory).EnumerateDirectories())
                 {
                     string otherDirName = dirInfo.Name;
-                    int otherDirUnionIndex = otherDirName.LastIndexOf('_');
+                    int otherDirUnderscoreIndex = otherDirName.LastIndexOf('_');
                     // 具有相同的根目录
-                    if (otherDirName.Contains(root) && otherDirUnionIndex >= 0)
+                    if (otherDirName.Contains(root) && otherDirUnderscoreIndex >= 0)
                     {
-                        string otherVersion = otherDirName.Remove(0, otherDirUnionIndex + 1);
-                        string otherRoot = otherDirName.Remove(otherDirUnionIndex, otherDirName.Length - otherDirUnionIndex);
+                        string otherVersion = otherDirName.Remove(0, otherDirUnderscoreIndex + 1);
+                        string otherRoot = otherDirName.Remove(otherDirUnderscoreIndex, otherDirName.Length - otherDirUnderscoreIndex);
                         // 从文件夹中获取版本
                         if (
                             otherRoot == root &&
