@@ -108,14 +108,14 @@ namespace CopyResources
                         // 从文件夹中获取版本
                         if (
                             otherRoot == root &&
-                            Version.TryParse(otherVersion, out Version? version1) &&
-                            version1 != null
+                            Version.TryParse(otherVersion, out Version? otherParsedVersion) &&
+                            otherParsedVersion != null
                         )
                         {
                             // 与当前版本不相同
-                            if (version1 != compareVersion)
+                            if (otherParsedVersion != compareVersion)
                             {
-                                versionList.Add(version1);
+                                versionList.Add(otherParsedVersion);
                             }
                         }
                     }
